@@ -48,12 +48,6 @@ namespace ObnoRen {
             }
             string module = args[start].Trim().ToLowerInvariant();
             string action = args[start + 1].Trim().ToLowerInvariant();
-            // The module and action are checked against the service's own argument parser before
-            // the service is started, so a bad request fails here with 87.
-            if (UpdateRequest.FromServiceArgs(new string[] { module, action }, out string error) == null) {
-                summary = error;
-                return ExitInvalidRequest;
-            }
 
             Version minVersion = null;
             int timeout = DefaultTimeoutSeconds;
@@ -74,6 +68,13 @@ namespace ObnoRen {
                     continue;
                 if (key == "--result-file") { resultFile = value; continue; }
                 summary = "Neplatna volba " + args[i - 1] + " " + value + ".";
+                return ExitInvalidRequest;
+            }
+
+            // The module and action are checked against the service's own argument parser before
+            // the service is started, so a bad request fails here with 87.
+            if (UpdateRequest.FromServiceArgs(new string[] { module, action }, out string error) == null) {
+                summary = error;
                 return ExitInvalidRequest;
             }
 
