@@ -113,6 +113,7 @@ namespace ObnoRen
             string moduleDir = Path.Combine(dataDir, name);
             int code;
             string error = null;
+            Directory.CreateDirectory(stateDir);
             try
             {
                 code = RunAction(request.Action, name, moduleDir, out error);
@@ -128,7 +129,6 @@ namespace ObnoRen
             state["exitCode"] = code;
             state["currentVersion"] = ReadVersion(moduleDir);
             state["error"] = error;
-            Directory.CreateDirectory(stateDir);
             File.WriteAllText(Path.Combine(stateDir, "state-" + name + ".json"),
                 new JavaScriptSerializer().Serialize(state), new System.Text.UTF8Encoding(false));
             return code;
@@ -139,15 +139,15 @@ namespace ObnoRen
             error = null;
             if (action == UpdateAction.Rollback)
             {
-                string backup = moduleDir + ".bak";
+                string backup = moduleDir + ".bak", old = moduleDir + ".old";
                 if (!Directory.Exists(backup))
                     return ExitCodes.NothingToDo;
                 // Soucasna verze se odsune, aby se zamcene soubory poznaly driv, nez se neco zmeni.
-                if (Directory.Exists(moduleDir) && !MoveModuleDir(moduleDir, moduleDir + ".old", out error))
+                if (Directory.Exists(moduleDir) && !MoveModuleDir(moduleDir, old, out error))
                     return ExitCodes.Locked;
                 Directory.Move(backup, moduleDir);
-                if (Directory.Exists(moduleDir + ".old"))
-                    Directory.Delete(moduleDir + ".old", true);
+                if (Directory.Exists(old))
+                    Directory.Delete(old, true);
                 return ExitCodes.Ok;
             }
 
@@ -164,7 +164,6 @@ namespace ObnoRen
             if (action == UpdateAction.Check)
                 return ExitCodes.Ok;
 
-            Directory.CreateDirectory(stateDir);
             string package = Path.Combine(stateDir, Path.GetFileName(manifest.Package.LocalPath));
             using (WebClient web = new WebClient())
                 web.DownloadFile(manifest.Package, package);
