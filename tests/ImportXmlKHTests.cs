@@ -87,6 +87,12 @@ namespace Tests
             Assert.Equal("Soubor \"chybi.xml\" nebyl nalezen.",
                 File.ReadAllText(Path.Combine(dir, "isLoading.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "VetaB2.txt")));
+
+            dir = Run("chybi/a.xml", null);
+            Assert.Equal("Soubor \"chybi/a.xml\" nebyl nalezen.",
+                File.ReadAllText(Path.Combine(dir, "isLoading.txt")));
+            dir = Run("", null);
+            Assert.Equal("Soubor \"\" nebyl nalezen.", File.ReadAllText(Path.Combine(dir, "isLoading.txt")));
         }
     }
 }

@@ -137,15 +137,17 @@ namespace Tests
         public void ProxyIsTakenFromWinHttp()
         {
             Environment.SetEnvironmentVariable("WINHTTP_PROXY", "http=127.0.0.1:3128;https=127.0.0.1:3129");
-            Environment.SetEnvironmentVariable("WINHTTP_PROXY_BYPASS", "<local>;*.intra");
+            Environment.SetEnvironmentVariable("WINHTTP_PROXY_BYPASS", "<local>;*.intra;server;10.1.*");
             IWebProxy previous = WebRequest.DefaultWebProxy;
             try
             {
-                Assert.Equal("127.0.0.1:3129 (bez proxy: <local>;*.intra)", WinHttpProxy.Apply());
+                Assert.Equal("127.0.0.1:3129 (bez proxy: <local>;*.intra;server;10.1.*)", WinHttpProxy.Apply());
                 var proxy = Assert.IsType<WebProxy>(WebRequest.DefaultWebProxy);
                 Assert.Equal(new Uri("http://127.0.0.1:3129"), proxy.Address);
                 Assert.True(proxy.BypassProxyOnLocal);
                 Assert.True(proxy.IsBypassed(new Uri("http://server.intra/")));
+                Assert.True(proxy.IsBypassed(new Uri("http://server:8080/")));
+                Assert.True(proxy.IsBypassed(new Uri("http://10.1.2.3/")));
                 Assert.False(proxy.IsBypassed(new Uri("http://example.org/")));
             }
             finally

@@ -87,6 +87,7 @@ namespace ImportXmlKH
                 {
                     StreamReader s = new StreamReader("size.txt");
                     string[] fLines = s.ReadToEnd().Split('\n');
+                    s.Close();
                     if (fLines.Length >= 1)
                     {
                         int number;
@@ -571,11 +572,12 @@ namespace ImportXmlKH
         private int CheckXML(string filelistname)
         {
             string filename = string.Empty;
+            StreamReader file = null;
             try
             {
                 // Spočítej celkový počet elementů XML
                 int xmlCount = 0;
-                StreamReader file = new StreamReader(filelistname, Encoding.Default);
+                file = new StreamReader(filelistname, Encoding.Default);
                 while ((filename = file.ReadLine()) != null)
                 {
                     XmlDocument xml = new XmlDocument();
@@ -605,7 +607,8 @@ namespace ImportXmlKH
                     File.AppendAllText(cErrInvalidXML, "Chybná struktura souboru, element DPHKH1 je prázdný.");
                 return xmlCount;
             }
-            catch (System.IO.FileNotFoundException)
+            // A blank line or a path in a missing folder is reported as a missing file too.
+            catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException || ex is ArgumentException)
             {
                 File.AppendAllText(cIsLoading, String.Format("Soubor \"{0}\" nebyl nalezen.", filename));
                 return -1;
@@ -614,6 +617,11 @@ namespace ImportXmlKH
             {
                 File.AppendAllText(cErrInvalidXML, "Chyba při čtení XML souboru.");
                 return -1;
+            }
+            finally
+            {
+                if (file != null)
+                    file.Close();
             }
         }
 

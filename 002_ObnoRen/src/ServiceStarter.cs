@@ -173,9 +173,9 @@ namespace ObnoRen {
         }
 
         /// <summary>
-        /// Returns null when the file is missing, not a JSON object, has no readable startedAt, or
-        /// is older than notBeforeUtc. An IOException, such as the service still writing, is
-        /// retried up to 10 times 200 ms apart, then null.
+        /// Returns null when the file is missing, not valid JSON, not a JSON object, has no
+        /// readable startedAt, or is older than notBeforeUtc. An IOException, such as the service
+        /// still writing, is retried up to 10 times 200 ms apart, then null.
         /// </summary>
         private static StateInfo ReadState(string path, DateTime notBeforeUtc) {
             // Stav starsi nez nase spusteni se nepocita.
@@ -200,7 +200,7 @@ namespace ObnoRen {
                         CurrentVersion = Str(d, "currentVersion"),
                         Error = Str(d, "error")
                     };
-                } catch (IOException) { Thread.Sleep(200); }
+                } catch (IOException) { Thread.Sleep(200); } catch (ArgumentException) { return null; }
             }
             return null;
         }

@@ -46,13 +46,14 @@ namespace ObnoRen
                 var proxy = new WebProxy(address.Contains("://") ? address : "http://" + address);
                 var patterns = new System.Collections.Generic.List<string>();
                 // Entries are separated by semicolons or spaces; "<local>" only sets
-                // BypassProxyOnLocal and never becomes a pattern.
+                // BypassProxyOnLocal and never becomes a pattern. WebProxy matches the patterns
+                // against "scheme://host[:port]", so both are optional around the entry.
                 foreach (var token in bypass.Split(new[] { ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (string.Equals(token, "<local>", StringComparison.OrdinalIgnoreCase))
                         proxy.BypassProxyOnLocal = true;
                     else
-                        patterns.Add("^" + System.Text.RegularExpressions.Regex.Escape(token).Replace("\\*", ".*") + "$");
+                        patterns.Add("^(?:.*://)?" + System.Text.RegularExpressions.Regex.Escape(token).Replace("\\*", ".*") + "(?::\\d+)?$");
                 }
                 proxy.BypassList = patterns.ToArray();
 
