@@ -161,15 +161,14 @@ namespace ImportXmlKH
             {
                 try
                 {
-                    string val = string.Empty;
                     // Renumbered from the shared counter, so numbering runs on across all files in
                     // the list.
-                    val = ((fXMLNames[i] == "c_radku") ? Convert.ToString(cisRadku) : GetAttributeValue(node, fXMLNames[i]));
+                    string val = (fXMLNames[i] == "c_radku") ? Convert.ToString(cisRadku) : GetAttributeValue(node, fXMLNames[i]);
                     string atPrefix = string.Empty;
                     if (i == 1) // Prefix země sídla u DIC
                     {
                         // For example, k_stat "de" and value "123" give "DE123".
-                        atPrefix = (bool)AIsVATID ? GetAttributeValue(node, "k_stat").ToUpper() : "";
+                        atPrefix = AIsVATID ? GetAttributeValue(node, "k_stat").ToUpper() : "";
                         val = val.ToUpper();
                     }
                     // The value is appended before it is parsed, so a non-numeric field still
@@ -262,8 +261,7 @@ namespace ImportXmlKH
             // encoding. With no declaration the reader assumes UTF-8 anyway.
             if (xmlDoc.FirstChild.NodeType == XmlNodeType.XmlDeclaration)
             {
-                XmlDeclaration xmldecl;
-                xmldecl = (XmlDeclaration)xmlDoc.FirstChild;
+                XmlDeclaration xmldecl = (XmlDeclaration)xmlDoc.FirstChild;
                 xmldecl.Encoding = newEncoding;
             }
             return xmlDoc;
@@ -291,13 +289,10 @@ namespace ImportXmlKH
             // The first '>' after the tag name ends the start tag, so <Pisemnost xmlns="...">
             // becomes <Pisemnost>.
             int k = content.IndexOf(">", posOfPisemnost + 1);
-            string xmlns = content.Substring(posOfPisemnost, (k - posOfPisemnost) + 1);
             string newXML = content.Substring(0, posOfPisemnost) + "<Pisemnost>" + content.Substring(k + 1);
 
             var byteArray = System.Text.Encoding.UTF8.GetBytes(newXML);
-            var stream = new MemoryStream(byteArray);
-
-            return stream;
+            return new MemoryStream(byteArray);
         }
 
 
@@ -632,7 +627,7 @@ namespace ImportXmlKH
             string path = Path.GetDirectoryName(Application.ExecutablePath);
             try
             {
-                Directory.SetCurrentDirectory(@path);
+                Directory.SetCurrentDirectory(path);
             }
             catch (DirectoryNotFoundException)
             {
