@@ -597,7 +597,6 @@ namespace ImportXmlKH
                     // Every child node counts, comments included.
                     xmlCount += xnDPH.ChildNodes.Count;
                 }
-                file.Close();
                 if (xmlCount.Equals(0))
                     File.AppendAllText(cErrInvalidXML, "Chybná struktura souboru, element DPHKH1 je prázdný.");
                 return xmlCount;
